@@ -287,7 +287,7 @@ namespace Pelroria.RP1210.Communication
             // Passing zero for both buffer sizes and a zero window handle leaves the buffer sizes
             // and the status window to the vendor library. Incoming packetizing is disabled.
             return Connect(IntPtr.Zero, deviceId, protocol, 0, 0,
-                AppPacketizingStatus.AppPacketizingIncomingMessagesShouldBeDisabled);
+                AppPacketizingStatus.Off);
         }
 
         /// <summary>
@@ -299,7 +299,7 @@ namespace Pelroria.RP1210.Communication
             // for transmit and 16-512 for receive, and no check is made here.
             CheckIfDisposed();
             return Connect(IntPtr.Zero, deviceId, protocol, txBufferSize, rxBufferSize,
-                AppPacketizingStatus.AppPacketizingIncomingMessagesShouldBeDisabled);
+                AppPacketizingStatus.Off);
         }
 
         /// <summary>
@@ -322,8 +322,8 @@ namespace Pelroria.RP1210.Communication
         /// <param name="txBufferSize">Size of internal transmission buffers. Minimum is 16 and maximum is 128.</param>
         /// <param name="rxBufferSize">Size of internal receive buffers. Minimum is 16 and maximum is 512.</param>
         /// <param name="packetizingIncomingMessages">
-        /// AppPacketizingIncomingMessagesShouldBeDisabled when incoming messages should not be packetized.
-        /// AppPacketizingIncomingMessagesShouldBeEnabled when incoming messages should be packetized.
+        /// Off when incoming messages should not be packetized.
+        /// On when incoming messages should be packetized.
         /// </param>
         /// <returns>
         /// Returns a client ID,which is a value between 0 and 127,if the function connects
@@ -783,7 +783,7 @@ namespace Pelroria.RP1210.Communication
             {
                 // Create an Array stat that represents the CAN bus load
                 SSTATUS[] status = new SSTATUS[1];
-                status[0].ParameterID = (uint)RP1210ApiIoctlCommands.CanBusLoad;
+                status[0].ParameterID = (uint)RP1210IoctlCommands.CanBusLoad;
                 status[0].Value = 0;
                 // 0x10000 is the ioctl number used for reading single statistics here. Clearing
                 // uses 0x10001 instead.
@@ -824,7 +824,7 @@ namespace Pelroria.RP1210.Communication
             {
                 // Create an Array stat that represents the CAN error frame count
                 SSTATUS[] status = new SSTATUS[1];
-                status[0].ParameterID = (uint)RP1210ApiIoctlCommands.BusErrorFrameCount;
+                status[0].ParameterID = (uint)RP1210IoctlCommands.BusErrorFrameCount;
                 status[0].Value = 0;
                 nReturn = InternalSSTATUSIoctl(ref status, 0x10000);
                 if (nReturn == 0)
@@ -864,9 +864,9 @@ namespace Pelroria.RP1210.Communication
                 // Create an Array stat that represents the CAN error frame count and bus load
                 SSTATUS[] status = new SSTATUS[2];
                 // Both counters go in one list and are cleared by a single ioctl call.
-                status[0].ParameterID = (uint)RP1210ApiIoctlCommands.BusErrorFrameCount;
+                status[0].ParameterID = (uint)RP1210IoctlCommands.BusErrorFrameCount;
                 status[0].Value = 0;
-                status[1].ParameterID = (uint)RP1210ApiIoctlCommands.CanBusLoad;
+                status[1].ParameterID = (uint)RP1210IoctlCommands.CanBusLoad;
                 status[1].Value = 0;
                 nReturn = InternalSSTATUSIoctl(ref status, 0x10001);
             }
@@ -902,7 +902,7 @@ namespace Pelroria.RP1210.Communication
             SBYTE_ARRAY sboutput = new SBYTE_ARRAY();
             sboutput.NumOfBytes = (uint)output.Length;
             sboutput.BytePtr = output;
-            return InternalSBYTE_ARRAYIoctl((uint)RP1210ApiIoctlCommands.J1850_5BI, sbinput, ref sboutput);
+            return InternalSBYTE_ARRAYIoctl((uint)RP1210IoctlCommands.FiveBaudInit, sbinput, ref sboutput);
         }
 
         /// <summary>
@@ -917,7 +917,7 @@ namespace Pelroria.RP1210.Communication
             CheckIfDisposed();
             // The list is copied into unmanaged memory for the call, so any values the vendor
             // changes are discarded with the local copy.
-            return InternalSCONFIG_LISTIoctl((uint)RP1210ApiIoctlCommands.SetConfig, ref input);
+            return InternalSCONFIG_LISTIoctl((uint)RP1210IoctlCommands.SetConfig, ref input);
         }
 
         /// <summary>
@@ -933,7 +933,7 @@ namespace Pelroria.RP1210.Communication
             CheckIfDisposed();
             // The ref list is replaced by a new one rebuilt from the unmanaged copy, holding the
             // values the vendor filled in.
-            return InternalSCONFIG_LISTIoctl((uint)RP1210ApiIoctlCommands.GetConfig, ref input);
+            return InternalSCONFIG_LISTIoctl((uint)RP1210IoctlCommands.GetConfig, ref input);
         }
 
         /// <summary>
@@ -1274,7 +1274,7 @@ namespace Pelroria.RP1210.Communication
             // A size of zero sends no data. The one-byte array only gives the marshaler a non-null
             // buffer.
             Byte[] message = new Byte[1];
-            return SendCommand(RP1210SendCommands.SetAllFilters, ref message, 0);
+            return SendCommand(RP1210SendCommands.SetAllFilterStatesToPass, ref message, 0);
         }
 
         /// <summary>
@@ -1299,7 +1299,7 @@ namespace Pelroria.RP1210.Communication
             CheckIfDisposed();
             // The echo state travels as a single byte holding the EchoStatus value.
             Byte[] message = {(Byte)echoStatus};
-            return SendCommand(RP1210SendCommands.SetEcho, ref message, (Int16)message.Length);
+            return SendCommand(RP1210SendCommands.EchoTransmittedMessages, ref message, (Int16)message.Length);
         }
         #endregion //MARSHAL FUNCTIONS
 

@@ -11,6 +11,11 @@ namespace Pelroria.RP1210.Communication
         FastInit = 5,
         ISO9141KLineOnly = 6,
         GetBusStats = 65536,
-        ClearBusStats = 65537
+        ClearBusStats = 65537,
+        /// <summary>
+        /// Statistic ids, passed as SSTATUS.ParameterID to GetBusStats and ClearBusStats.
+        /// </summary>
+        CanBusLoad = 65538,
+        BusErrorFrameCount = 65539
     }
 }

@@ -54,5 +54,12 @@ namespace Pelroria.RP1210.Communication
         SetCANBaud = 47, //[Added 3/12/2013] for RP1210Bnx3.9.4
          GetWirelessState = 48, //[Added 3/12/2013] for RP1210Bnx3.9.4
          GetWlanModuleType = 308, //Set in ini file part 2, [Added 3/12/2013] for RP1210Bnx3.9.4        
+        /// <summary>
+        /// Softing (SOFTRP32) vendor commands for the CAN statistics read through ReadDataBusStats.
+        /// </summary>
+        Non1939BusLoad = 400,
+        Non1939BusLoadPeak = 401,
+        Non1939DatabusStatisticsLast1SecondPeriod = 402,
+        Non1939DatabusStatisticsLifetime = 403,
     }
 }

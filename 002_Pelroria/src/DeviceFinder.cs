@@ -573,6 +573,7 @@ namespace Pelroria
        /// <param name="strHeader">The string header.</param>
        public void TraceBytes(byte[] data, string strHeader)
        {
+           WriteDiag(strHeader + BitConverter.ToString(data).Replace("-", " "));
        }
        #region Discovery
 

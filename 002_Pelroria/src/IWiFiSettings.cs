@@ -16,6 +16,7 @@ namespace Pelroria
     {
         Station = 0x00,
         AccessPoint = 0x02,
+        Reserved = 0x03,
     }
 
     public enum AccessPointRegion : byte
@@ -23,6 +24,7 @@ namespace Pelroria
         US = 0x00,
         JP = 0x01,
         EU = 0x02,
+        Invalid = 0x03,
     }
 
     /// <summary>

@@ -210,7 +210,7 @@ namespace Pelroria
                     commandRequest.CopyTo(responseBytes, 0);
 
 	                // The length passed is the request length, not the buffer size.
-	                var nRet = rp1210.SendCommand(RP1210SendCommands.RP1210_Send_Command, ref responseBytes, (short) commandRequest.Length);
+	                var nRet = rp1210.SendCommand(RP1210SendCommands.GenericDriverCommand, ref responseBytes, (short) commandRequest.Length);
                     if(nRet != 0)
                     {
                         var errorMsg = GetRp1210ErrorText(rp1210, nRet);
@@ -350,7 +350,7 @@ namespace Pelroria
 
 	                // Unlike the write path, the whole 2048-byte buffer length is passed so the
 	                // driver can put the full reply into it.
-	                var nRet = rp1210.SendCommand(RP1210SendCommands.RP1210_Send_Command, ref responseBytes, (short)responseBytes.Length);
+	                var nRet = rp1210.SendCommand(RP1210SendCommands.GenericDriverCommand, ref responseBytes, (short)responseBytes.Length);
                     if(nRet != 0)
                     {
                         var errorMsg = GetRp1210ErrorText(rp1210, nRet);
@@ -462,7 +462,7 @@ namespace Pelroria
             // Sent as a raw one-byte command with no frame or checksum; a non-zero driver result
             // throws with the driver's error text.
             var commandRequest = new byte[] { 0xFE }; // CMND_FACTORY_DEFAULTS
-            var nRet = rp1210.SendCommand(RP1210SendCommands.RP1210_Send_Command, ref commandRequest, Convert.ToInt16(commandRequest.Length));
+            var nRet = rp1210.SendCommand(RP1210SendCommands.GenericDriverCommand, ref commandRequest, Convert.ToInt16(commandRequest.Length));
             if (nRet != 0)
             {
                 var errorMsg = GetRp1210ErrorText(rp1210, nRet);

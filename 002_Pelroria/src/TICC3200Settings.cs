@@ -304,8 +304,8 @@ namespace Pelroria
             BinaryReader reader = new BinaryReader(stream);
             stream.Seek(0, System.IO.SeekOrigin.Begin);
             byte deviceMode = reader.ReadByte();
-            // Values at or above DeviceMode.Reserved fall back to AccessPointMode.
-            this._deviceMode = (DeviceMode)(deviceMode >= (byte)DeviceMode.Reserved ? (byte)DeviceMode.AccessPointMode : deviceMode);
+            // Values at or above DeviceMode.Reserved fall back to AccessPoint.
+            this._deviceMode = (DeviceMode)(deviceMode >= (byte)DeviceMode.Reserved ? (byte)DeviceMode.AccessPoint : deviceMode);
             this._deviceName = StreamHelper.ReadString( stream, 33 );  // index 14-47
             this._accessPointSsid = StreamHelper.ReadString( stream, 33 );  // 48-80
             byte countryCode = reader.ReadByte();

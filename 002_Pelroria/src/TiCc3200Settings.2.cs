@@ -121,7 +121,7 @@ namespace Pelroria
                 {
                     var responseBytes = new byte[2048];
                     commandRequest.CopyTo(responseBytes, 0);
-                    var nRet = rp1210.SendCommand(RP1210SendCommands.RP1210_Send_Command, ref responseBytes, (short)commandRequest.Length);
+                    var nRet = rp1210.SendCommand(RP1210SendCommands.GenericDriverCommand, ref responseBytes, (short)commandRequest.Length);
                     if (nRet != 0)
                     {
                         var errorMsg = GetRp1210ErrorText(rp1210, nRet);
@@ -169,7 +169,7 @@ namespace Pelroria
                 {
                     var responseBytes = new byte[2048];
                     commandRequest.CopyTo(responseBytes, 0);
-                    var nRet = rp1210.SendCommand(RP1210SendCommands.RP1210_Send_Command, ref responseBytes, (short)responseBytes.Length);
+                    var nRet = rp1210.SendCommand(RP1210SendCommands.GenericDriverCommand, ref responseBytes, (short)responseBytes.Length);
                     if (nRet != 0)
                     {
                         var errorMsg = GetRp1210ErrorText(rp1210, nRet);
@@ -211,7 +211,7 @@ namespace Pelroria
         private void ResetWirelessSettingsToFactoryDefaults(RP1210Impl rp1210)
         {
             var commandRequest = new byte[] { 0xfe }; // CMND_FACTORY_DEFAULTS
-            short nRet = rp1210.SendCommand(RP1210SendCommands.RP1210_Send_Command, ref commandRequest, Convert.ToInt16(commandRequest.Length));
+            short nRet = rp1210.SendCommand(RP1210SendCommands.GenericDriverCommand, ref commandRequest, Convert.ToInt16(commandRequest.Length));
             if (nRet != 0)
             {
                 var errorMsg = GetRp1210ErrorText(rp1210, nRet);
@@ -270,7 +270,7 @@ namespace Pelroria
 
 				var commandRequest = new byte[] { 0x32 }; // CMND_WIRELESS_MODULE_TYPE
 				// The module type comes back in place, in the first byte of the request array.
-				nRet = rp1210.SendCommand(RP1210SendCommands.RP1210_Get_Wireless_Module_Type, ref commandRequest, Convert.ToInt16(commandRequest.Length));
+				nRet = rp1210.SendCommand(RP1210SendCommands.GetWlanModuleType, ref commandRequest, Convert.ToInt16(commandRequest.Length));
 				if (nRet != 0)
 				{
 					var errorMsg = GetRp1210ErrorText(rp1210, nRet);

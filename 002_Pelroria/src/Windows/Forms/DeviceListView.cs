@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using NsePackage;
 
 namespace Pelroria.Windows.Forms
 {
@@ -7,6 +6,7 @@ namespace Pelroria.Windows.Forms
     {
         public DeviceListView()
         {
+            InitializeComponent();
         }
 
         private void InitializeComponent()

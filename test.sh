@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Builds both libraries and runs the tests under Mono: ./test.sh
+set -euo pipefail
+cd "$(dirname "$0")"
+
+missing=()
+for tool in mono:mono-complete xvfb-run:xvfb xauth:xauth make:make gcc:gcc; do
+    command -v "${tool%%:*}" >/dev/null || missing+=("${tool#*:}")
+done
+if [ ${#missing[@]} -gt 0 ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}"
+fi
+
+dotnet build Pelroria.slnx
+xvfb-run -a dotnet test --no-build Pelroria.slnx
