@@ -12,5 +12,9 @@ if [ ${#missing[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}"
 fi
 
+# The stand-ins (stubs/) for kernel32 and the adapter, found by Mono through LD_LIBRARY_PATH.
+make -C stubs
+export LD_LIBRARY_PATH="$PWD/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+
 dotnet build Pelroria.slnx
 xvfb-run -a dotnet test --no-build Pelroria.slnx

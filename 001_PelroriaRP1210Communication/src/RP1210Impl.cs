@@ -802,7 +802,7 @@ namespace Pelroria.RP1210.Communication
                 float fBusLoadPeak = 0;
                 Byte[] bArray = new Byte[1] {1};
                 // Get statistics
-                SendCommand((Int16)RP1210SendCommands.Non1939DatabusStatisticsLast1SecondPeriod, ref bArray, (Int16)bArray.Length);
+                nReturn = SendCommand((Int16)RP1210SendCommands.Non1939DatabusStatisticsLast1SecondPeriod, ref bArray, (Int16)bArray.Length);
                 // Read statistics
                 ReadDatabusStats(ref ulErrorFrames, ref ulErrorFramesPerSec, ref fBusLoadPercent, ref fBusLoadPeak);
                 //0.1 % resolution
@@ -840,7 +840,7 @@ namespace Pelroria.RP1210.Communication
                 float fBusLoadPeak = 0;
                 Byte[] bArray = new Byte[1] {1};
                 // Get statistics
-                SendCommand((Int16)RP1210SendCommands.Non1939DatabusStatisticsLifetime, ref bArray, (Int16)bArray.Length);
+                nReturn = SendCommand((Int16)RP1210SendCommands.Non1939DatabusStatisticsLifetime, ref bArray, (Int16)bArray.Length);
                 // Read statistics
                 ReadDatabusStats(ref ulErrorFrames, ref ulErrorFramesPerSec, ref fBusLoadPercent, ref fBusLoadPeak);
                 // Convert.ToUInt32 throws OverflowException if the vendor reports a negative
@@ -874,7 +874,7 @@ namespace Pelroria.RP1210.Communication
             {
                 Byte[] bArray = new Byte[1] {1};
                 // This is the same pair of clears the constructor sends for SOFTRP32.
-                SendCommand((Int16)RP1210SendCommands.Non1939BusLoad, ref bArray, (Int16)bArray.Length);
+                nReturn = SendCommand((Int16)RP1210SendCommands.Non1939BusLoad, ref bArray, (Int16)bArray.Length);
                 SendCommand((Int16)RP1210SendCommands.Non1939BusLoadPeak, ref bArray, (Int16)bArray.Length);
             }
             return nReturn;
@@ -902,7 +902,9 @@ namespace Pelroria.RP1210.Communication
             SBYTE_ARRAY sboutput = new SBYTE_ARRAY();
             sboutput.NumOfBytes = (uint)output.Length;
             sboutput.BytePtr = output;
-            return InternalSBYTE_ARRAYIoctl((uint)RP1210IoctlCommands.FiveBaudInit, sbinput, ref sboutput);
+            Int16 result = InternalSBYTE_ARRAYIoctl((uint)RP1210IoctlCommands.FiveBaudInit, sbinput, ref sboutput);
+            output = sboutput.BytePtr;
+            return result;
         }
 
         /// <summary>
