@@ -4,7 +4,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 missing=()
-for tool in mono:mono-complete xvfb-run:xvfb xauth:xauth make:make gcc:gcc; do
+for tool in mono:mono-complete xvfb-run:xvfb xauth:xauth make:make gcc:gcc ip:iproute2; do
     command -v "${tool%%:*}" >/dev/null || missing+=("${tool#*:}")
 done
 if [ ${#missing[@]} -gt 0 ]; then
@@ -17,4 +17,8 @@ make -C stubs
 export LD_LIBRARY_PATH="$PWD/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 dotnet build Pelroria.slnx
-xvfb-run -a dotnet test --no-build Pelroria.slnx
+
+# The network tests talk to the module stand-in inside network namespaces only.
+. stubs/wifi-network.sh
+wifi_network_up
+ip netns exec "$WIFI_HOST_NS" xvfb-run -a dotnet test --no-build Pelroria.slnx

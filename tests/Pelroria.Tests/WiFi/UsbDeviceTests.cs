@@ -30,9 +30,7 @@ namespace Pelroria.Tests.WiFi
         [Fact]
         public void ReadsAndWritesTheLantronixModule()
         {
-            var device = new LantronixRp1210Device("ADAPTER", new LantronixSettings());
-            device.GetConfiguration();
-            var settings = device.Settings;
+            var settings = ReadLantronix();
             Assert.Equal("00-20-4A-AD-A0-01", settings.HardwareAddress);
             Assert.Equal("ADAPTER-WIFI-01", settings.DeviceName);
             Assert.Equal(IPAddress.Parse("192.168.10.20"), settings.ConfiguredIpAddress);
@@ -48,7 +46,7 @@ namespace Pelroria.Tests.WiFi
             settings.KeyType = 1;
             settings.EncryptionKey = "yard-passphrase";
             settings.EncryptionKeySettingsChanged = true;
-            device.SetConfiguration();
+            new LantronixRp1210Device("ADAPTER", settings).SetConfiguration();
 
             var written = ReadLantronix();
             Assert.Equal(settings.DeviceName, written.DeviceName);
