@@ -195,10 +195,10 @@ namespace Pelroria.RP1210.Communication
         /// </summary>
         public void Dispose()
         {
-            // Only the caller that reads 0 here runs the disposal body. A later call sees
-            // DisposedFlag and returns without doing anything.
+            // Only the caller whose exchange returns 0 runs the disposal body. A later or
+            // concurrent call gets DisposedFlag back and returns without doing anything.
             int isDisposed = _isDisposed;
-            Interlocked.CompareExchange(ref _isDisposed, DisposedFlag, isDisposed);
+            isDisposed = Interlocked.CompareExchange(ref _isDisposed, DisposedFlag, isDisposed);
             if (isDisposed == 0)
             {
                 Dispose(true);
@@ -1013,7 +1013,7 @@ namespace Pelroria.RP1210.Communication
 
         /// <summary>
         /// Both sides are flattened into separate unmanaged blocks. Only output is read back, and
-        /// each inner byte buffer is freed by restore or never reaches the native call.
+        /// each inner byte buffer is freed by restore.
         /// </summary>
         private Int16 InternalSBYTE_ARRAYIoctl(UInt32 ioctlCommandNumber, SBYTE_ARRAY input, ref SBYTE_ARRAY output)
         {
@@ -1030,8 +1030,8 @@ namespace Pelroria.RP1210.Communication
                 }
                 finally
                 {
-                    // Only the output inner buffer is freed by restore. The input's inner byte
-                    // buffer is not released in this method.
+                    // Restore frees each inner byte buffer; only the output is handed back.
+                    RestoreSBYTE_ARRAY_FromIntPtr(pinput);
                     output = RestoreSBYTE_ARRAY_FromIntPtr(poutput);
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 namespace Pelroria.RP1210.Communication
@@ -41,8 +42,8 @@ namespace Pelroria.RP1210.Communication
 
             if (_handle.IsInvalid)
             {
-                // Reports the Win32 error code through the exception mapping.
-                Marshal.ThrowExceptionForHR(NativeWin32Methods.GetLastError());
+                // Reports the Win32 error code, e.g. 126 when the module is not found.
+                throw new Win32Exception(NativeWin32Methods.GetLastError());
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Pelroria.RP1210.Communication;
@@ -71,13 +72,9 @@ namespace Pelroria.Tests.RP1210
         }
 
         [Fact]
-        public void AVendorLibraryThatDoesNotExistCannotConnect()
+        public void AVendorLibraryThatDoesNotExistIsNotLoaded()
         {
-            using (var rp1210 = new RP1210Impl("NO_SUCH_VENDOR"))
-            {
-                Assert.Equal((short)RP1210ApiConstants.NotConnected, rp1210.Connect(Device, "CAN"));
-                Assert.False(rp1210.IsConnected);
-            }
+            Assert.Equal(126, Assert.Throws<Win32Exception>(() => new RP1210Impl("NO_SUCH_VENDOR")).NativeErrorCode);
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-using System;
+using System.ComponentModel;
 using System.Net;
 using Xunit;
 
@@ -16,8 +16,7 @@ namespace Pelroria.Tests.WiFi
             Assert.IsType<LantronixRp1210Device>(UsbDeviceFactory.GetAttachedUsbDevice("ADAPTER", null));
             Assert.IsType<TICC3200Rp1210Device>(UsbDeviceFactory.GetAttachedUsbDevice("ADAPTERTI", null));
 
-            var e = Assert.Throws<ApplicationException>(() => UsbDeviceFactory.GetAttachedUsbDevice("NO_SUCH_VENDOR", null));
-            Assert.Contains("Failed to connect", e.Message);
+            Assert.Throws<Win32Exception>(() => UsbDeviceFactory.GetAttachedUsbDevice("NO_SUCH_VENDOR", null));
         }
 
         private static LantronixSettings ReadLantronix()
