@@ -86,6 +86,9 @@ namespace Pelroria
       // ReSharper disable once NotAccessedField.Local
       private Thread m_finderThread;
 
+      /// <summary>Held by m_finderThread for the whole search.</summary>
+      private readonly object m_findLock = new object();
+
       /// <summary>Communications socket.</summary>
       private Socket  m_socket = null;
 
@@ -343,10 +346,9 @@ namespace Pelroria
                           description.AppendLine(string.Format("  Dynamically Configured DNS .............. : {0}", adapterProperties.IsDynamicDnsEnabled));
 
                           // Receive-only and multicast details are shown only when the OS is
-                          // Windows NT with a major version of at least 5 and a minor version of
-                          // at least 1.
+                          // Windows NT 5.1 or later.
                           if ((Environment.OSVersion.Platform == PlatformID.Win32NT) &&
-                                      ((Environment.OSVersion.Version.Major >= 5) && (Environment.OSVersion.Version.Minor >= 1)))
+                                      (Environment.OSVersion.Version >= new Version(5, 1)))
                           {
                               description.AppendLine(string.Format("  Receive Only ............................ : {0}", adapter.IsReceiveOnly));
                               description.AppendLine(string.Format("  Multicast ............................... : {0}", adapter.SupportsMulticast));
@@ -489,81 +491,86 @@ namespace Pelroria
        /// </summary>
        private void FindThread()
        {
-           WriteDiag("Search Started....");
-           var deviceList = new List<IWiFiSettings>();
-           InitNetworkInterfaceList();
-
-           if (AdapterList.Count > 0)
-           { 
-               WriteDiag ("  Searching Network Connection(s) for adapters:");
-           }
-
-           var deviceCount = 0;
-           var adapterCount = 0;
-           // The cast assumes LoadFavorites returns a string array.
-           var favoriteList = (string[])_favoritesManager.LoadFavorites();
-           foreach (AdapterInfo nic in AdapterList)
+           // One search at a time: a second FindDevices waits here, so the shared adapter list
+           // is not cleared and refilled while this search goes through it.
+           lock (m_findLock)
            {
-               WriteDiag("    Searching interface " + nic.Description);
+               WriteDiag("Search Started....");
+               var deviceList = new List<IWiFiSettings>();
+               InitNetworkInterfaceList();
 
-               // Broadcast replies come first, then favourite replies are appended, so a device
-               // found both ways shows up twice in this list.
-               var localDeviceList = FindLocalDevices(nic);
-               localDeviceList.AddRange(FindFavoriteDevices(nic, favoriteList));
+               if (AdapterList.Count > 0)
+               { 
+                   WriteDiag ("  Searching Network Connection(s) for adapters:");
+               }
 
-               var threads = new List<Thread>();
-               var commands = new List<GetDeviceConfigurationCommand>();
-               foreach (var device in localDeviceList)
+               var deviceCount = 0;
+               var adapterCount = 0;
+               // The cast assumes LoadFavorites returns a string array.
+               var favoriteList = (string[])_favoritesManager.LoadFavorites();
+               foreach (AdapterInfo nic in AdapterList)
                {
-                   // Devices outside the interface subnet are not queried for configuration, but
-                   // they are still kept below.
-                   if (device.OnlineStatus == OnlineStatus.Unreachable)
+                   WriteDiag("    Searching interface " + nic.Description);
+
+                   // Broadcast replies come first, then favourite replies are appended, so a device
+                   // found both ways shows up twice in this list.
+                   var localDeviceList = FindLocalDevices(nic);
+                   localDeviceList.AddRange(FindFavoriteDevices(nic, favoriteList));
+
+                   var threads = new List<Thread>();
+                   var commands = new List<GetDeviceConfigurationCommand>();
+                   foreach (var device in localDeviceList)
                    {
-                       continue;
+                       // Devices outside the interface subnet are not queried for configuration, but
+                       // they are still kept below.
+                       if (device.OnlineStatus == OnlineStatus.Unreachable)
+                       {
+                           continue;
+                       }
+
+                       var cmd = new GetDeviceConfigurationCommand(device, this);
+                       commands.Add(cmd);
+
+                       var t = new Thread(cmd.Execute);
+                       threads.Add(t);
+                       t.Start();
                    }
 
-                   var cmd = new GetDeviceConfigurationCommand(device, this);
-                   commands.Add(cmd);
-
-                   var t = new Thread(cmd.Execute);
-                   threads.Add(t);
-                   t.Start();
-               }
-
-               // Every configuration query for this interface has to finish before its devices are
-               // merged, so the merge reads complete settings.
-               foreach (var t in threads)
-               {
-                   t.Join();
-               }
-
-               foreach (var deviceSettings in localDeviceList)
-               {
-                   // deviceCount counts distinct hardware addresses across all interfaces,
-                   // whatever their OEM ID.
-                   if (AddDeviceToAllAdaptersDeviceList(deviceSettings, ref deviceList))
+                   // Every configuration query for this interface has to finish before its devices are
+                   // merged, so the merge reads complete settings.
+                   foreach (var t in threads)
                    {
-                       deviceCount++;
+                       t.Join();
+                   }
+
+                   foreach (var deviceSettings in localDeviceList)
+                   {
+                       // deviceCount counts distinct hardware addresses across all interfaces,
+                       // whatever their OEM ID.
+                       if (AddDeviceToAllAdaptersDeviceList(deviceSettings, ref deviceList))
+                       {
+                           deviceCount++;
+                       }
                    }
                }
+
+              foreach (var devSet in deviceList)
+              {
+                 // Unreachable devices are reported even when the OEM ID differs, because their
+                 // configuration was never read.
+                 if (devSet.OnlineStatus == OnlineStatus.Unreachable || devSet.OEMID == m_oemid)
+                 {
+                    adapterCount++;
+                    FireAddDevice(devSet);
+                 }
+              }
+
+              WriteDiag (string.Format("  Found: {0} compatible device(s), {1} adapter(s).", deviceCount, adapterCount));
+              WriteDiag("Search Finished.");
+              WriteDiag(string.Empty.PadLeft(80, '=') + Environment.NewLine);
+
+              FireFindComplete();
            }
-
-          foreach (var devSet in deviceList)
-          {
-             // Unreachable devices are reported even when the OEM ID differs, because their
-             // configuration was never read.
-             if (devSet.OnlineStatus == OnlineStatus.Unreachable || devSet.OEMID == m_oemid)
-             {
-                adapterCount++;
-                FireAddDevice(devSet);
-             }
-          }
-
-          WriteDiag (string.Format("  Found: {0} compatible device(s), {1} adapter(s).", deviceCount, adapterCount));
-          WriteDiag("Search Finished.");
-          WriteDiag(string.Empty.PadLeft(80, '=') + Environment.NewLine);
-
-          FireFindComplete();
        }
 
        /// <summary>
@@ -969,7 +976,7 @@ namespace Pelroria
             throw new Exception("No network interface is available.  At least one network card is required.");
          }
 
-         Socket socket;
+         Socket socket = null;
          
          try
          {
@@ -990,6 +997,7 @@ namespace Pelroria
          }
          catch 
          {
+             socket?.Close();
              socket = null;
          }
 
@@ -1006,7 +1014,7 @@ namespace Pelroria
              throw new ArgumentNullException("ipAddress can not be null.");
          }
 
-         Socket socket;
+         Socket socket = null;
          
          try
          {
@@ -1020,6 +1028,7 @@ namespace Pelroria
          }
          catch 
          {
+             socket?.Close();
              socket = null;
          }
 

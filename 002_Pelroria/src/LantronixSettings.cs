@@ -115,8 +115,8 @@ namespace Pelroria
         [Description("The hardware address of the device. Also referred to as its Ethernet address or MAC address.")]
         public string HardwareAddress
         {
-            // Throws if read before Parse or the setter has assigned a value.
-            get { return _hardwareAddress.ToUpper(); }
+            // Null until Parse or the setter has assigned a value.
+            get { return _hardwareAddress?.ToUpper(); }
             set { _hardwareAddress = value; }
         }
         public string DeviceName

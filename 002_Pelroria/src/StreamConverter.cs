@@ -40,10 +40,10 @@ namespace Pelroria
                starting_offset += bytes_read;
             }
 
-            // After the wrap, the offset goes back to 0 rather than to the amount of overflow.
+            // After the wrap, the offset goes on from the amount of overflow.
             if (starting_offset >= 65536)
             {
-               starting_offset = 0;
+               starting_offset -= 65536;
                starting_record++;
             }
          }
@@ -156,7 +156,7 @@ namespace Pelroria
       {
          var data = new byte[2];
          // Only the low 16 bits of record are written as the upper address word, big-endian.
-         data[0] = (byte) ( 0xFF & (record >> 16) );
+         data[0] = (byte) ( 0xFF & (record >> 8) );
          data[1] = (byte) ( 0xFF & record );
 
          WriteHexLine (target, 0, 0x04, data, data.Length, true);

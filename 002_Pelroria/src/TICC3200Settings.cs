@@ -211,7 +211,7 @@ namespace Pelroria
         [Description("The hardware address of the device. Also referred to as its Ethernet address or MAC address.")]
         public string HardwareAddress
         {
-            get { return this._hardwareAddress.ToUpper(); }
+            get { return this._hardwareAddress?.ToUpper(); }
             set { this._hardwareAddress = value; }
         }
         public OnlineStatus OnlineStatus
@@ -366,9 +366,9 @@ namespace Pelroria
         public void SaveConfiguration(Stream stream)
         {
             BinaryWriter writer = new System.IO.BinaryWriter(stream);
-            // The loop re-reads stream.Length and writes from the current position, so on an
-            // expandable stream it runs past the old end, growing the stream as it writes.
-            for (int i = 0; i < stream.Length; i++)
+            // Zeroes from the current position to the end; the writes stay inside the stream, so
+            // its length does not change.
+            for (long i = stream.Position; i < stream.Length; i++)
             {
                 stream.WriteByte(0);
             }

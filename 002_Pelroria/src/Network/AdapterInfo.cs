@@ -38,7 +38,7 @@ namespace Pelroria.Network
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.HardwareAddress.GetHashCode();
         }
 
         public override string ToString()

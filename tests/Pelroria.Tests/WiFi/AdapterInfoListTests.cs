@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using Pelroria.Network;
@@ -17,6 +18,17 @@ namespace Pelroria.Tests.WiFi
             Assert.Same(loopback, list.GetAdapterInfoByName(loopback.AdapterName));
             Assert.Same(loopback, list.GetAdapterInfoByIPAddress(loopback.IPAddress.ToString()));
             Assert.Null(list.GetAdapterInfoByName(loopback.AdapterName + "-none"));
+        }
+
+        [Fact]
+        public void TwoWrappersOfOneAdapterAreOneKey()
+        {
+            var adapter = NetworkInterface.GetAllNetworkInterfaces().First();
+
+            var adapters = new HashSet<AdapterInfo> { new AdapterInfo(adapter), new AdapterInfo(adapter) };
+
+            Assert.Single(adapters);
+            Assert.Contains(new AdapterInfo(adapter), adapters);
         }
     }
 }

@@ -33,6 +33,20 @@ namespace Pelroria.Tests.WiFi
         }
 
         [Fact]
+        public void BinToHexGoesOnPastA64KBlockFromWhereTheLastLineEnded()
+        {
+            var data = Enumerable.Range(0, 65536 + 32).Select(i => (byte)(i * 7 + i / 256)).ToArray();
+            var target = new MemoryStream();
+
+            new StreamConverter().BinToHex(target, new MemoryStream(data), 16);
+
+            Assert.Contains(HexRecord(0xFFF0, 0x00, data.Skip(65536 - 32).Take(32).ToArray()) + "\n"
+                            + HexRecord(0, 0x04, new byte[] { 0, 1 }) + "\n"
+                            + HexRecord(16, 0x00, data.Skip(65536).ToArray()) + "\n",
+                            Encoding.ASCII.GetString(target.ToArray()));
+        }
+
+        [Fact]
         public void CopyWithALengthCopiesThatManyBytes()
         {
             var data = Enumerable.Range(0, 700).Select(i => (byte)i).ToArray();

@@ -43,7 +43,9 @@ namespace Pelroria.Tests.WiFi
 
         private static uint OemId => Modules[0].OemId;
 
-        private static List<IWiFiSettings> Search(params string[] favorites)
+        private static List<IWiFiSettings> Search(params string[] favorites) => Search(1, favorites);
+
+        private static List<IWiFiSettings> Search(int searches, params string[] favorites)
         {
             var file = Path.GetTempFileName();
             try
@@ -55,15 +57,18 @@ namespace Pelroria.Tests.WiFi
                 finder.DeviceFound += settings => { lock (found) found.Add(settings); };
                 finder.FindComplete += f => Interlocked.Increment(ref completed);
 
-                finder.FindDevices();
+                for (var i = 0; i < searches; i++)
+                {
+                    finder.FindDevices();
+                }
                 var deadline = DateTime.Now.AddSeconds(60);
-                while (completed == 0 && DateTime.Now < deadline)
+                while (completed < searches && DateTime.Now < deadline)
                 {
                     // FormDiagnostics is written to through Invoke, so this thread pumps messages.
                     Application.DoEvents();
                     Thread.Sleep(10);
                 }
-                Assert.Equal(1, completed);
+                Assert.Equal(searches, completed);
                 return found;
             }
             finally
@@ -123,6 +128,17 @@ namespace Pelroria.Tests.WiFi
                         Assert.Equal("1.2", settings.FirmwareVersion);
                     }
                 }
+            }
+        }
+
+        [ModuleNetworkFact]
+        public void ASecondSearchWhileOneRunsFindsTheModulesAgain()
+        {
+            var found = Search(2);
+
+            foreach (var module in Modules.Where(m => m.OemId == OemId && m.Flag == ""))
+            {
+                Assert.Equal(2, found.Count(s => s.HardwareAddress == module.Mac));
             }
         }
 

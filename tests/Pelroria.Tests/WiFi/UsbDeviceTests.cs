@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Net;
 using Xunit;
 
@@ -101,6 +102,19 @@ namespace Pelroria.Tests.WiFi
             written.ResetToDefaultSettings = true;
             new TICC3200Rp1210Device("ADAPTERTI", written).SetConfiguration();
             Assert.Equal("TI-ADAPTER-01", ReadTi().DeviceName);
+        }
+
+        [Fact]
+        public void SavingTheTiRecordAgainRewritesTheSameStream()
+        {
+            var settings = ReadTi();
+            var stream = new MemoryStream();
+            settings.SaveConfiguration(stream);
+            var record = stream.ToArray();
+
+            settings.SaveConfiguration(stream);
+
+            Assert.Equal(record, stream.ToArray());
         }
     }
 }
