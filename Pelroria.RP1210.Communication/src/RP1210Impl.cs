@@ -183,9 +183,9 @@ namespace Pelroria.RP1210.Communication
                 // The one-byte buffer holds 1 and is shared by both commands. They run before any
                 // Connect, so ClientId is NotConnected here, and their return codes are ignored.
                 Byte[] bArray = new Byte[1] {1};
-                SendCommand((Int16)RP1210SendCommands.Non1939BusLoad, ref bArray, (Int16)bArray.Length);
+                SendCommand(RP1210SendCommands.Non1939BusLoad, ref bArray, (Int16)bArray.Length);
                 // Clear bus load peak
-                SendCommand((Int16)RP1210SendCommands.Non1939BusLoadPeak, ref bArray, (Int16)bArray.Length);
+                SendCommand(RP1210SendCommands.Non1939BusLoadPeak, ref bArray, (Int16)bArray.Length);
             }
         }
 
@@ -197,9 +197,7 @@ namespace Pelroria.RP1210.Communication
         {
             // Only the caller whose exchange returns 0 runs the disposal body. A later or
             // concurrent call gets DisposedFlag back and returns without doing anything.
-            int isDisposed = _isDisposed;
-            isDisposed = Interlocked.CompareExchange(ref _isDisposed, DisposedFlag, isDisposed);
-            if (isDisposed == 0)
+            if (Interlocked.CompareExchange(ref _isDisposed, DisposedFlag, 0) == 0)
             {
                 Dispose(true);
                 GC.SuppressFinalize(this);
@@ -530,7 +528,7 @@ namespace Pelroria.RP1210.Communication
 
         /// <summary>
         /// This raw-number overload lets callers send command numbers that have no
-        /// RP1210SendCommands member, as the constructor and statistics code do.
+        /// RP1210SendCommands member.
         /// </summary>
         public Int16 SendCommand(Int16 commandNumber, ref Byte[] buffer, Int16 size)
         {
@@ -785,9 +783,7 @@ namespace Pelroria.RP1210.Communication
                 SSTATUS[] status = new SSTATUS[1];
                 status[0].ParameterID = (uint)RP1210IoctlCommands.CanBusLoad;
                 status[0].Value = 0;
-                // 0x10000 is the ioctl number used for reading single statistics here. Clearing
-                // uses 0x10001 instead.
-                nReturn = InternalSSTATUSIoctl(ref status, 0x10000);
+                nReturn = InternalSSTATUSIoctl(ref status, (uint)RP1210IoctlCommands.GetBusStats);
                 // On a non-zero return, canBusLoad keeps the caller's value.
                 if (nReturn == 0)
                 {
@@ -802,7 +798,7 @@ namespace Pelroria.RP1210.Communication
                 float fBusLoadPeak = 0;
                 Byte[] bArray = new Byte[1] {1};
                 // Get statistics
-                nReturn = SendCommand((Int16)RP1210SendCommands.Non1939DatabusStatisticsLast1SecondPeriod, ref bArray, (Int16)bArray.Length);
+                nReturn = SendCommand(RP1210SendCommands.Non1939DatabusStatisticsLast1SecondPeriod, ref bArray, (Int16)bArray.Length);
                 // Read statistics
                 ReadDatabusStats(ref ulErrorFrames, ref ulErrorFramesPerSec, ref fBusLoadPercent, ref fBusLoadPeak);
                 //0.1 % resolution
@@ -826,7 +822,7 @@ namespace Pelroria.RP1210.Communication
                 SSTATUS[] status = new SSTATUS[1];
                 status[0].ParameterID = (uint)RP1210IoctlCommands.BusErrorFrameCount;
                 status[0].Value = 0;
-                nReturn = InternalSSTATUSIoctl(ref status, 0x10000);
+                nReturn = InternalSSTATUSIoctl(ref status, (uint)RP1210IoctlCommands.GetBusStats);
                 if (nReturn == 0)
                 {
                     canErrorFrameCount = status[0].Value;
@@ -840,7 +836,7 @@ namespace Pelroria.RP1210.Communication
                 float fBusLoadPeak = 0;
                 Byte[] bArray = new Byte[1] {1};
                 // Get statistics
-                nReturn = SendCommand((Int16)RP1210SendCommands.Non1939DatabusStatisticsLifetime, ref bArray, (Int16)bArray.Length);
+                nReturn = SendCommand(RP1210SendCommands.Non1939DatabusStatisticsLifetime, ref bArray, (Int16)bArray.Length);
                 // Read statistics
                 ReadDatabusStats(ref ulErrorFrames, ref ulErrorFramesPerSec, ref fBusLoadPercent, ref fBusLoadPeak);
                 // Convert.ToUInt32 throws OverflowException if the vendor reports a negative
@@ -868,14 +864,14 @@ namespace Pelroria.RP1210.Communication
                 status[0].Value = 0;
                 status[1].ParameterID = (uint)RP1210IoctlCommands.CanBusLoad;
                 status[1].Value = 0;
-                nReturn = InternalSSTATUSIoctl(ref status, 0x10001);
+                nReturn = InternalSSTATUSIoctl(ref status, (uint)RP1210IoctlCommands.ClearBusStats);
             }
             else
             {
                 Byte[] bArray = new Byte[1] {1};
                 // This is the same pair of clears the constructor sends for SOFTRP32.
-                nReturn = SendCommand((Int16)RP1210SendCommands.Non1939BusLoad, ref bArray, (Int16)bArray.Length);
-                SendCommand((Int16)RP1210SendCommands.Non1939BusLoadPeak, ref bArray, (Int16)bArray.Length);
+                nReturn = SendCommand(RP1210SendCommands.Non1939BusLoad, ref bArray, (Int16)bArray.Length);
+                SendCommand(RP1210SendCommands.Non1939BusLoadPeak, ref bArray, (Int16)bArray.Length);
             }
             return nReturn;
         }
@@ -971,7 +967,7 @@ namespace Pelroria.RP1210.Communication
             Int16 result = (short)RP1210ReturnStatus.ErrLoadingLibrary;
             if (_mFpIoctl != null)
             {
-                result = _mFpIoctl((short)ClientId, (uint)ioctlId, inputPtr, outputPtr);
+                result = _mFpIoctl(ClientId, ioctlId, inputPtr, outputPtr);
             }
             return result;
         }
@@ -1093,7 +1089,7 @@ namespace Pelroria.RP1210.Communication
         /// Each SSTATUS is marshaled through a temporary block and packed contiguously. n entries
         /// take n times SizeOf(SSTATUS) bytes, with entry i at offset i times that size.
         /// </summary>
-        private static IntPtr FlattenSSTATUS_LIST(SSTATUS_LIST scfig)
+        private static IntPtr FlattenSSTATUS_LIST(SSTATUS_LIST sstatus)
         {
 
             //Setup unmanaged buffer
@@ -1102,18 +1098,18 @@ namespace Pelroria.RP1210.Communication
             gc.NumOfParams = 0;
             gc.StatusPtr = IntPtr.Zero;
             var mgdSStatusArray = new byte[Marshal.SizeOf(typeof(SSTATUS)) *
-                scfig.NumOfParams];
+                sstatus.NumOfParams];
             int offset = 0;
-            for (int i = 0; i < scfig.NumOfParams; i++)
+            for (int i = 0; i < sstatus.NumOfParams; i++)
             {
-                IntPtr tmpConfig = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SSTATUS)));
-                Marshal.StructureToPtr(scfig.StatusPtr[i], tmpConfig, true);
-                Marshal.Copy(tmpConfig, mgdSStatusArray, offset, Marshal.SizeOf(typeof(SSTATUS)));
+                IntPtr tmpStatus = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SSTATUS)));
+                Marshal.StructureToPtr(sstatus.StatusPtr[i], tmpStatus, true);
+                Marshal.Copy(tmpStatus, mgdSStatusArray, offset, Marshal.SizeOf(typeof(SSTATUS)));
                 offset += Marshal.SizeOf(typeof(SSTATUS));
-                Marshal.FreeHGlobal(tmpConfig);
+                Marshal.FreeHGlobal(tmpStatus);
             }
 
-            gc.NumOfParams = scfig.NumOfParams;
+            gc.NumOfParams = sstatus.NumOfParams;
             // The element block is allocated separately and owned through gc.StatusPtr.
             // RestoreSSTATUS_LIST_FromIntPtr frees it, so each Flatten must be paired with exactly
             // one Restore.
@@ -1136,11 +1132,11 @@ namespace Pelroria.RP1210.Communication
             gc = (SSTATUS_LIST_GC)Marshal.PtrToStructure(intPtr, typeof(SSTATUS_LIST_GC));
 
 
-            SSTATUS_LIST scfig = new SSTATUS_LIST();
-            scfig.NumOfParams = gc.NumOfParams;
+            SSTATUS_LIST sstatus = new SSTATUS_LIST();
+            sstatus.NumOfParams = gc.NumOfParams;
             // NumOfParams read back from the header sizes the new array, so a count changed by the
             // vendor changes the result length.
-            scfig.StatusPtr = new SSTATUS[gc.NumOfParams];
+            sstatus.StatusPtr = new SSTATUS[gc.NumOfParams];
             var mgdSStatusArray = new byte[Marshal.SizeOf(typeof(SSTATUS)) *
                 gc.NumOfParams];
             int offset = 0;
@@ -1151,16 +1147,16 @@ namespace Pelroria.RP1210.Communication
 
             for (int i = 0; i < gc.NumOfParams; i++)
             {
-                IntPtr tmpConfig = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SSTATUS)));
-                Marshal.Copy(mgdSStatusArray, offset, tmpConfig, Marshal.SizeOf(typeof(SSTATUS)));
-                SSTATUS _SSTATUS = (SSTATUS)Marshal.PtrToStructure(tmpConfig, typeof(SSTATUS));
-                scfig.StatusPtr[i].ParameterID = _SSTATUS.ParameterID;
-                scfig.StatusPtr[i].Value = _SSTATUS.Value;
-                Marshal.FreeHGlobal(tmpConfig);
+                IntPtr tmpStatus = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SSTATUS)));
+                Marshal.Copy(mgdSStatusArray, offset, tmpStatus, Marshal.SizeOf(typeof(SSTATUS)));
+                SSTATUS _SSTATUS = (SSTATUS)Marshal.PtrToStructure(tmpStatus, typeof(SSTATUS));
+                sstatus.StatusPtr[i].ParameterID = _SSTATUS.ParameterID;
+                sstatus.StatusPtr[i].Value = _SSTATUS.Value;
+                Marshal.FreeHGlobal(tmpStatus);
                 offset += Marshal.SizeOf(typeof(SSTATUS));
             }
 
-            return scfig;
+            return sstatus;
         }
 
         private static IntPtr FlattenSCONFIG_LIST(SCONFIG_LIST scfig)
