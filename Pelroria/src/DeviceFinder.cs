@@ -204,8 +204,7 @@ namespace Pelroria
                   {
                       // Any failure reading the physical address is swallowed and leaves the
                       // "0-0-0-0-0-0" text in the report.
-                      var physcalAddress = adapter.GetPhysicalAddress();
-                      var bytes = physcalAddress.GetAddressBytes();
+                      var bytes = adapter.GetPhysicalAddress().GetAddressBytes();
                       // Only six-byte addresses are formatted; any other length keeps the zero
                       // text.
                       if (bytes != null && bytes.GetLength(0) == 6)
@@ -480,9 +479,8 @@ namespace Pelroria
                throw new ApplicationException("The DeviceFound and FindComplete events must be assigned.");
            }
 
-           ThreadStart t = FindThread;
            // A background thread does not keep the process alive after the forms have closed.
-           m_finderThread = new Thread(t) {IsBackground = true}; // Thread the search...
+           m_finderThread = new Thread(FindThread) {IsBackground = true}; // Thread the search...
            m_finderThread.Start();
        }
 
@@ -1049,9 +1047,6 @@ namespace Pelroria
            socket.Shutdown(SocketShutdown.Both);
 
            socket.Close();
-           // This clears only the local copy; the m_socket field still holds the closed socket.
-           socket = null;
-
        }
 
       #endregion

@@ -110,8 +110,7 @@ namespace Pelroria
 					hexStream = new MemoryStream();
 					Settings.SaveConfiguration3(stream);
 
-					StreamConverter converter3 = new StreamConverter();
-					converter3.BinToHex(hexStream, stream, 0);
+					converter.BinToHex(hexStream, stream, 0);
 
 					data = new byte[hexStream.Length + 7];
 					data[0] = 0x3C; //Start of Message ('<')
@@ -134,8 +133,7 @@ namespace Pelroria
 					hexStream = new MemoryStream();
 					Settings.SaveConfiguration8(stream);
 
-					StreamConverter converter8 = new StreamConverter();
-					converter8.BinToHex(hexStream, stream, 0);
+					converter.BinToHex(hexStream, stream, 0);
 
 					data = new byte[hexStream.Length + 7];
 					data[0] = 0x3C; //Start of Message ('<')
@@ -162,8 +160,7 @@ namespace Pelroria
 						hexStream = new MemoryStream();
 						Settings.SaveConfiguration9(stream);
 
-						StreamConverter converter9 = new StreamConverter();
-						converter9.BinToHex(hexStream, stream, 0);
+						converter.BinToHex(hexStream, stream, 0);
 
 						data = new byte[hexStream.Length + 7];
 						data[0] = 0x3C; //Start of Message ('<')
@@ -229,7 +226,7 @@ namespace Pelroria
                     {
                         var header = responseBytes[0];
                         var nLen = (int)responseBytes[1];
-                        nLen = nLen | ((int)responseBytes[2] << 8);
+                        nLen = nLen | (responseBytes[2] << 8);
 
                         // The only accepted reply is '=', length 7, 'S', any record byte, CR, LF,
                         // '0', '>'. Byte 4 is not checked, so a reply for another record also
@@ -368,7 +365,7 @@ namespace Pelroria
                     else
                     {
                         var nLen = (int)responseBytes[1];
-                        nLen = nLen | ((int)responseBytes[2] << 8);
+                        nLen = nLen | (responseBytes[2] << 8);
 
                         if(responseBytes[0] == 0x3D)
                         {

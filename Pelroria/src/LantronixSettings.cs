@@ -309,10 +309,9 @@ namespace Pelroria
             _configuredIpAddress = new IPAddress(reader.ReadUInt32());
 
             stream.Position += 2; // Channel (1), Connect Mode (1)	
-            byte temp = reader.ReadByte();	// Reserved(1), Netmask Bits(1)
-            // The byte is read as a netmask bit count and turned into a mask together with the IP
-            // address.
-            _subnetMask = SubnetConverter.GetSubnetAddress(_configuredIpAddress, temp);
+            // Reserved(1), Netmask Bits(1): the byte is read as a netmask bit count and turned into
+            // a mask together with the IP address.
+            _subnetMask = SubnetConverter.GetSubnetAddress(_configuredIpAddress, reader.ReadByte());
 
             stream.Position += 5; // Reserved (1), Misc Options (1), TCP Keepalive (1), Flags(2)
 
@@ -348,8 +347,7 @@ namespace Pelroria
                 // count is computed.
                 _subnetMask = SubnetConverter.GetSubnetAddress(_configuredIpAddress, 0);
             }
-            byte temp = SubnetConverter.GetHostBits(_configuredIpAddress, _subnetMask);
-            writer.Write(temp);			// Reserved(1), Netmask Bits(1)
+            writer.Write(SubnetConverter.GetHostBits(_configuredIpAddress, _subnetMask));			// Reserved(1), Netmask Bits(1)
 
             stream.Position += 5; // Reserved (1), Misc Options (1), TCP Keepalive (1), Flags(2)
 
@@ -467,10 +465,8 @@ namespace Pelroria
         public void SaveConfiguration8(Stream stream)
         {
             stream.WriteByte(_setupRecord8[0]);	// serverIP deprecation byte
-            Byte byte1 = _setupRecord8[1];
-            Byte byte2 = _setupRecord8[2];
             // Network Types : Access Point (Infrastructure network) - 1, Adhoc - 0
-            byte1 = (byte)(_networkType & 0x01);
+            Byte byte1 = (byte)(_networkType & 0x01);
 
             // Preserve bits 1-3 of the original byte
             byte1 |= (byte)(_setupRecord8[1] & 0x0e);
@@ -479,10 +475,8 @@ namespace Pelroria
             byte1 |= (byte)((_adhocChannel) << 4);
 
             // Pack Security Suite, Authenication Method, Pairwise Cipher
-            byte2 = (byte)(_securitySuite | (_authenticationMethod << 2) | (_pairwiseEncryptionMethod << 5));
+            Byte byte2 = (byte)(_securitySuite | (_authenticationMethod << 2) | (_pairwiseEncryptionMethod << 5));
 
-            // Writes byte1 and byte2 built above; the values copied into them at the start are
-            // replaced.
             stream.WriteByte(byte1);
             stream.WriteByte(byte2);
 

@@ -57,7 +57,6 @@ namespace Pelroria
       /// </summary>
       public void Copy(Stream target, Stream source)
       {
-         int nRecordCount = 0;
          int nCount = 256;
          var buffer = new byte[256];
 
@@ -67,14 +66,12 @@ namespace Pelroria
             if ( nCount > 0 )
             {
                target.Write (buffer, 0, nCount);
-               nRecordCount++;
             }
          }
       }
 
       public void Copy(Stream target, Stream source, int length)
       {
-         int nRecordCount = 0;
          var nTotalBytesCopied = 0;
          var nCount = 256;
          var nRequest = 256;
@@ -95,7 +92,6 @@ namespace Pelroria
             {
                 nTotalBytesCopied += nCount;
                 target.Write (buffer, 0, nCount);
-               nRecordCount++;
             }
          }
       }
@@ -111,13 +107,11 @@ namespace Pelroria
       /// <param name="bIncludeLineFeed">Whether to end the line with a line feed.</param>
        private void WriteHexLine(Stream target, int offset, byte recordType, byte[] data, int dataLength, bool bIncludeLineFeed)
        {
-           var line = string.Empty;
-
            target.WriteByte((byte)':');
 
            // The offset is written as 4 hex digits, so values above 0xFFFF would widen the address
            // field.
-           line = $"{dataLength:X2}{offset:X4}{recordType:X2}";
+           var line = $"{dataLength:X2}{offset:X4}{recordType:X2}";
 
            // calculate checksum
            var ubCheckSum  = (byte)dataLength;

@@ -323,10 +323,10 @@ namespace Pelroria
             }
             else
             {
-                var temp = reader.ReadBytes(65);	// 88-153
+                var keyBytes = reader.ReadBytes(65);	// 88-153
                 var len = reader.ReadByte();
                 // Example: bytes 0x0A 0x1B with length 2 give "0A1B". A length over 65 throws.
-                this._accessPointEncryptionKey = System.BitConverter.ToString(temp, 0, len).Replace("-", "").ToUpper();  // no dash
+                this._accessPointEncryptionKey = System.BitConverter.ToString(keyBytes, 0, len).Replace("-", "").ToUpper();  // no dash
             }
 
             this._accessPointIpAddress = new IPAddress(reader.ReadUInt32());  // 154 -157
@@ -353,9 +353,9 @@ namespace Pelroria
             }
             else
             {
-                var temp = reader.ReadBytes(65);	// 252-316
+                var keyBytes = reader.ReadBytes(65);	// 252-316
                 var len = reader.ReadByte();
-                this._stationEncryptionKey = System.BitConverter.ToString(temp, 0, len).Replace("-", "").ToUpper();  // no dash
+                this._stationEncryptionKey = System.BitConverter.ToString(keyBytes, 0, len).Replace("-", "").ToUpper();  // no dash
             }
         }
 

@@ -14,8 +14,7 @@ namespace Pelroria.Windows.Forms
 
         public static void Add(string ID, Form quavevioForm)
         {
-            QuavevioForm pro = new QuavevioForm(ID, quavevioForm);
-            m_activeForms.Add(pro);
+            m_activeForms.Add(new QuavevioForm(ID, quavevioForm));
         }
 
         public static Form GetForm(string ID)
