@@ -793,14 +793,14 @@ namespace Pelroria.RP1210.Communication
             else
             {
                 Int32 ulErrorFrames = 0;
-                float ulErrorFramesPerSec = 0;
+                float fErrorFramesPerSec = 0;
                 float fBusLoadPercent = 0;
                 float fBusLoadPeak = 0;
                 Byte[] bArray = new Byte[1] {1};
                 // Get statistics
                 nReturn = SendCommand(RP1210SendCommands.Non1939DatabusStatisticsLast1SecondPeriod, ref bArray, (Int16)bArray.Length);
                 // Read statistics
-                ReadDatabusStats(ref ulErrorFrames, ref ulErrorFramesPerSec, ref fBusLoadPercent, ref fBusLoadPeak);
+                ReadDatabusStats(ref ulErrorFrames, ref fErrorFramesPerSec, ref fBusLoadPercent, ref fBusLoadPeak);
                 //0.1 % resolution
                 canBusLoad = Convert.ToUInt32(fBusLoadPercent * 10);
             }
@@ -831,14 +831,14 @@ namespace Pelroria.RP1210.Communication
             else
             {
                 Int32 ulErrorFrames = 0;
-                float ulErrorFramesPerSec = 0;
+                float fErrorFramesPerSec = 0;
                 float fBusLoadPercent = 0;
                 float fBusLoadPeak = 0;
                 Byte[] bArray = new Byte[1] {1};
                 // Get statistics
                 nReturn = SendCommand(RP1210SendCommands.Non1939DatabusStatisticsLifetime, ref bArray, (Int16)bArray.Length);
                 // Read statistics
-                ReadDatabusStats(ref ulErrorFrames, ref ulErrorFramesPerSec, ref fBusLoadPercent, ref fBusLoadPeak);
+                ReadDatabusStats(ref ulErrorFrames, ref fErrorFramesPerSec, ref fBusLoadPercent, ref fBusLoadPeak);
                 // Convert.ToUInt32 throws OverflowException if the vendor reports a negative
                 // count.
                 canErrorFrameCount = Convert.ToUInt32(ulErrorFrames);

@@ -415,7 +415,6 @@ namespace Pelroria
         public void LoadConfiguration4(Stream stream)
         {
             BinaryReader binreader = new BinaryReader(stream);
-            _oemid = 0;
             // OEM id is big-endian, assembled byte by byte unlike the little-endian BinaryReader
             // reads.
             _oemid = (uint)binreader.ReadByte() << 24;

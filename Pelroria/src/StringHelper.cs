@@ -75,7 +75,7 @@ namespace Pelroria
 
         private static char ValueToHexChar(byte value)
         {
-            return (char)(value < 10 ? (ushort)(value + '0') : (ushort)(value + ('A' - 10)));
+            return (char)(value < 10 ? value + '0' : value + ('A' - 10));
         }
     }
 }
